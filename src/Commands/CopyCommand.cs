@@ -31,7 +31,7 @@ public static class CopyCommand
                 default:
                     if (args[i].StartsWith('-'))
                     {
-                        throw new CliException(ExitCodes.Usage, "option inconnue pour " + Verb(direction) + " : " + args[i]);
+                        throw new CliException(ExitCodes.UsageError, "option inconnue pour " + Verb(direction) + " : " + args[i]);
                     }
                     positional.Add(args[i]);
                     break;
@@ -39,11 +39,11 @@ public static class CopyCommand
         }
         if (hostAlias is null)
         {
-            throw new CliException(ExitCodes.Usage, "option --host requise.");
+            throw new CliException(ExitCodes.UsageError, "option --host requise.");
         }
         if (positional.Count != 2)
         {
-            throw new CliException(ExitCodes.Usage, direction == TransferDirectionEnum.Upload
+            throw new CliException(ExitCodes.UsageError, direction == TransferDirectionEnum.Upload
                 ? "usage : upload --host <alias> <chemin-local> <chemin-distant>"
                 : "usage : download --host <alias> <chemin-distant> <chemin-local>");
         }
@@ -67,11 +67,11 @@ public static class CopyCommand
             Terminal.Diagnostic($"{Verb(direction)} non autorisé par la politique (liste {list}, espace {space.Name}) pour le chemin distant : {remote}");
             Terminal.Diagnostic("demandez l'autorisation à l'utilisateur puis :");
             Terminal.Diagnostic($"  ssh-client policy {grantCommand} {policyStore.NamespaceOption} \"{remote}\"   # motif exact ou avec *");
-            // A refusal is still emitted as JSON and logged in the session before the PolicyDenied
+            // A refusal is still emitted as JSON and logged in the session before the Denied
             // exit code is returned.
             EmitJson(json, direction, qualifiedHost, local, remote, decision, matched, null, 0);
             SessionLogger.LogTransfer(session, qualifiedHost, direction, local, remote, decision, matched, null, 0);
-            return ExitCodes.PolicyDenied;
+            return ExitCodes.Denied;
         }
 
         // Credentials are looked up by the connection alias, which for a vm is its parent, not the
@@ -151,7 +151,7 @@ public static class CopyCommand
     {
         if (index + 1 >= args.Count)
         {
-            throw new CliException(ExitCodes.Usage, "valeur manquante pour " + option + ".");
+            throw new CliException(ExitCodes.UsageError, "valeur manquante pour " + option + ".");
         }
         return args[++index];
     }

@@ -206,7 +206,7 @@ public static class HostCommand
         if (json)
         {
             // Clés qualifiées (espace du fichier) : forme déclarée homogène avec `ssh-client.json` (espaces).
-            Terminal.Out(JsonSerializer.Serialize(catalog.Hosts().ToDictionary(entry => entry.Namespace.Qualify(entry.Alias), entry => entry.Config, StringComparer.Ordinal), JsonDefaults.Output));
+            Terminal.Out(JsonSerializer.Serialize(catalog.Hosts().ToDictionary(entry => entry.Namespace.Qualify(entry.Alias), entry => entry.Host, StringComparer.Ordinal), JsonDefaults.Output));
             return 0;
         }
         Terminal.Diagnostic($"racine de configuration : {catalog.Root} ({ConfigDirectory.SourceLabel})");

@@ -54,10 +54,10 @@ public static class SessionCommand
 
         // A single argument becomes the requested id; with none, the store picks one. The id alone
         // goes to standard output so a shell can capture it for --session.
-        var session = store.Create(args.Count == 1 ? args[0] : null, persist: true);
+        var session = store.Create(args.Count == 1 ? args[0] : null, explicitStart: true);
         Terminal.Out(session.Id);
         Terminal.Diagnostic($"session démarrée : {session.Id}");
-        return ExitCode.Ok;
+        return ExitCodes.Success;
     }
 
     private static int End(SessionStore store, IReadOnlyList<string> args, int inactivityMinutes)
@@ -75,7 +75,7 @@ public static class SessionCommand
             {
                 // Idempotent : terminer une session inconnue n'échoue pas.
                 Terminal.Diagnostic($"session inconnue : {args[0]} — rien à terminer.");
-                return ExitCode.Ok;
+                return ExitCodes.Success;
             }
         }
         else
@@ -86,7 +86,7 @@ public static class SessionCommand
             if (session is null)
             {
                 Terminal.Diagnostic("aucune session active — rien à terminer.");
-                return ExitCode.Ok;
+                return ExitCodes.Success;
             }
         }
 
@@ -95,12 +95,12 @@ public static class SessionCommand
         if (session.EndedAt.HasValue)
         {
             Terminal.Diagnostic($"la session {session.Id} est déjà terminée.");
-            return ExitCode.Ok;
+            return ExitCodes.Success;
         }
 
         store.End(session);
         Terminal.Diagnostic($"session terminée : {session.Id}");
-        return ExitCode.Ok;
+        return ExitCodes.Success;
     }
 
     private static int Current(SessionStore store, bool json, int inactivityMinutes)
@@ -111,13 +111,13 @@ public static class SessionCommand
             // Prints the literal null with no session, so a JSON caller always gets one parseable
             // value and exit code 0.
             Terminal.Out(session is null ? "null" : JsonSerializer.Serialize(ToView(session, inactivityMinutes), JsonDefaults.Output));
-            return ExitCode.Ok;
+            return ExitCodes.Success;
         }
 
         if (session is null)
         {
             Terminal.Out("(aucune session active)");
-            return ExitCode.Ok;
+            return ExitCodes.Success;
         }
 
         // Time left is measured from the last activity, not from the start; a negative span means
@@ -129,7 +129,7 @@ public static class SessionCommand
         // Rounds up so a partial minute still shows as 1; for example 90 seconds left prints "dans
         // 2 min", and an already expired window prints "dans 0 min".
         Terminal.Out($"expiration : dans {Math.Max(0, (int)Math.Ceiling(expiresIn.TotalMinutes))} min");
-        return ExitCode.Ok;
+        return ExitCodes.Success;
     }
 
     private static int List(SessionStore store, bool json, int inactivityMinutes)
@@ -141,13 +141,13 @@ public static class SessionCommand
             // An empty store serializes as an empty JSON array rather than the "(aucune session)"
             // text.
             Terminal.Out(JsonSerializer.Serialize(sessions.Select(s => ToView(s, inactivityMinutes)).ToList(), JsonDefaults.Output));
-            return ExitCode.Ok;
+            return ExitCodes.Success;
         }
 
         if (sessions.Count == 0)
         {
             Terminal.Out("(aucune session)");
-            return ExitCode.Ok;
+            return ExitCodes.Success;
         }
 
         var now = DateTime.UtcNow;
@@ -161,7 +161,7 @@ public static class SessionCommand
             Terminal.Out($"{s.Id}  {state,-7}  activité : {s.LastActivityAt:yyyy-MM-ddTHH:mm:ssZ}");
         }
 
-        return ExitCode.Ok;
+        return ExitCodes.Success;
     }
 
     /// <summary>Vue figée d'une session (printer de commande, indépendant du modèle mutable).</summary>

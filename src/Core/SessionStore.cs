@@ -86,7 +86,7 @@ public sealed partial class SessionStore
         {
             // Only JSON errors are mapped to the session exit code; read errors such as a locked
             // or unreadable file propagate unchanged.
-            throw new CliException(ExitCode.Session,
+            throw new CliException(ExitCodes.SshError,
                 $"index de sessions invalide ({IndexFilePath}) : {exception.Message}");
         }
     }
@@ -147,7 +147,7 @@ public sealed partial class SessionStore
         // again.
         if (session.EndedAt is not null)
         {
-            throw new CliException(ExitCode.InvalidSessionId,
+            throw new CliException(ExitCodes.SshError,
                 $"la session {id} est terminée et ne peut pas être réutilisée — choisir un autre identifiant.");
         }
 
@@ -165,7 +165,7 @@ public sealed partial class SessionStore
         {
             if (!ValidIdRegex().IsMatch(id))
             {
-                throw new CliException(ExitCode.InvalidSessionId,
+                throw new CliException(ExitCodes.SshError,
                     $"identifiant de session invalide : {id} (1 à 64 caractères parmi [a-zA-Z0-9_-]).");
             }
 
@@ -173,7 +173,7 @@ public sealed partial class SessionStore
             // only after Find has returned null.
             if (explicitStart && Find(id) is not null)
             {
-                throw new CliException(ExitCode.InvalidSessionId, $"la session {id} existe déjà.");
+                throw new CliException(ExitCodes.SshError, $"la session {id} existe déjà.");
             }
         }
         else

@@ -26,7 +26,7 @@ public static class SshDebugLog
     {
         // The arrow always points from source to destination, e.g. "a.txt -> /tmp/a.txt" for an
         // upload.
-        var label = direction == TransferDirectionEnum.FromClientToServer
+        var label = direction == TransferDirectionEnum.Upload
             ? $"{localPath} -> {remotePath}"
             : $"{remotePath} -> {localPath}";
         var text = new StringBuilder();

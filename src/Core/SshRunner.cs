@@ -80,15 +80,15 @@ public static class SshRunner
             if (fingerprintMismatch)
             {
                 throw new CliException(
-                    ExitCodes.SshTransport,
+                    ExitCodes.SshError,
                     $"empreinte de clé d'hôte inattendue pour {alias} : {presentedFingerprint} (attendue : {host.HostKeyFingerprint}). " +
                     "Connexion refusée — vérifier le serveur puis corriger la configuration (`ssh-client host add`).");
             }
             if (ex is Renci.SshNet.Common.SshAuthenticationException)
             {
-                throw new CliException(ExitCodes.SshTransport, $"authentification refusée par {host.HostName} pour {host.UserName} ({ex.Message})");
+                throw new CliException(ExitCodes.SshError, $"authentification refusée par {host.HostName} pour {host.UserName} ({ex.Message})");
             }
-            throw new CliException(ExitCodes.SshTransport, $"connexion SSH impossible à {host.HostName}:{host.EffectivePort} ({ex.Message})");
+            throw new CliException(ExitCodes.SshError, $"connexion SSH impossible à {host.HostName}:{host.EffectivePort} ({ex.Message})");
         }
         // Première connexion : l'empreinte réellement présentée est mémorisée.
         if (fingerprintCaptured)
@@ -108,7 +108,7 @@ public static class SshRunner
         FileInfo local = new(localPath);
         if (!local.Exists)
         {
-            throw new CliException(ExitCodes.Policy, "fichier local introuvable : " + localPath);
+            throw new CliException(ExitCodes.ConfigurationError, "fichier local introuvable : " + localPath);
         }
         string target = remotePath;
         // SCP semantics apply: a trailing slash or an existing remote directory means the file
@@ -130,7 +130,7 @@ public static class SshRunner
         }
         catch (Exception ex)
         {
-            throw new CliException(ExitCodes.SshTransport, "upload impossible vers " + target + " : " + ex.Message);
+            throw new CliException(ExitCodes.SshError, "upload impossible vers " + target + " : " + ex.Message);
         }
         stopwatch.Stop();
         // ssh.log : compteurs du transfert dans l'enregistrement déjà écrit par l'exécution SSH.
@@ -144,14 +144,14 @@ public static class SshRunner
     {
         if (!sftp.Exists(remotePath))
         {
-            throw new CliException(ExitCodes.Policy, "fichier distant introuvable : " + remotePath);
+            throw new CliException(ExitCodes.ConfigurationError, "fichier distant introuvable : " + remotePath);
         }
         SftpFileAttributes remoteAttributes = sftp.GetAttributes(remotePath);
         // GetAttributes is called a second time at the attributes line below; both reads come from
         // the same unchanged remote path.
         if (remoteAttributes is not null && remoteAttributes.IsDirectory)
         {
-            throw new CliException(ExitCodes.Policy, "le chemin distant est un répertoire, pas un fichier : " + remotePath);
+            throw new CliException(ExitCodes.ConfigurationError, "le chemin distant est un répertoire, pas un fichier : " + remotePath);
         }
         string remoteName = PosixFileName(remotePath);
         string target = localPath;
@@ -170,7 +170,7 @@ public static class SshRunner
         }
         catch (Exception ex)
         {
-            throw new CliException(ExitCodes.SshTransport, "download impossible depuis " + remotePath + " : " + ex.Message);
+            throw new CliException(ExitCodes.SshError, "download impossible depuis " + remotePath + " : " + ex.Message);
         }
         stopwatch.Stop();
         // The hash is computed on the local copy after the download, so it reflects the bytes
@@ -195,7 +195,7 @@ public static class SshRunner
         FileInfo local = new(localPath);
         if (!local.Exists)
         {
-            throw new CliException(ExitCodes.Policy, "fichier local introuvable : " + localPath);
+            throw new CliException(ExitCodes.ConfigurationError, "fichier local introuvable : " + localPath);
         }
         // Sémantique SCP : un chemin distant existant de type répertoire reçoit le nom d'origine.
         string target = remotePath;
@@ -220,7 +220,7 @@ public static class SshRunner
             catch (Exception ex)
             {
                 throw new CliException(
-                    ExitCodes.SshTransport,
+                    ExitCodes.SshError,
                     $"upload impossible vers {temporaryParent} (hôte {connection.ConnectionAlias}) : {ex.Message}");
             }
             // lxc expects "vm/absolute-path", so the guest path is forced to start with "/", e.g.
@@ -260,11 +260,11 @@ public static class SshRunner
         GuestPathProbe remote = ProbeGuestPath(ssh, connection, alias, remotePath, timeout);
         if (remote.IsDirectory)
         {
-            throw new CliException(ExitCodes.Policy, "le chemin distant est un répertoire, pas un fichier : " + remotePath);
+            throw new CliException(ExitCodes.ConfigurationError, "le chemin distant est un répertoire, pas un fichier : " + remotePath);
         }
         if (!remote.Exists)
         {
-            throw new CliException(ExitCodes.Policy, $"fichier distant introuvable : {remotePath} (vm {connection.VmName})");
+            throw new CliException(ExitCodes.ConfigurationError, $"fichier distant introuvable : {remotePath} (vm {connection.VmName})");
         }
         string remoteName = PosixFileName(remotePath);
         string target = localPath;
@@ -293,7 +293,7 @@ public static class SshRunner
             catch (Exception ex)
             {
                 throw new CliException(
-                    ExitCodes.SshTransport,
+                    ExitCodes.SshError,
                     $"download impossible depuis {temporaryParent} (hôte {connection.ConnectionAlias}) : {ex.Message}");
             }
         }
@@ -355,7 +355,7 @@ public static class SshRunner
             (buffer, count) => stderr.Append(Encoding.UTF8.GetString(buffer, 0, count)));
         if (execution.TimedOut)
         {
-            throw new CliException(ExitCodes.SshTransport, errorContext + " : délai d'inactivité dépassé.");
+            throw new CliException(ExitCodes.SshError, errorContext + " : délai d'inactivité dépassé.");
         }
         // A null exit code (status never received) is also not zero, so it is reported as failure
         // with code "?".
@@ -363,7 +363,7 @@ public static class SshRunner
         {
             string diagnostic = stderr.ToString().Trim();
             throw new CliException(
-                ExitCodes.SshTransport,
+                ExitCodes.SshError,
                 $"{errorContext} (code {execution.RemoteExitCode?.ToString() ?? "?"})" + (diagnostic.Length > 0 ? " : " + diagnostic : ""));
         }
         return stdout.ToString();
@@ -418,12 +418,12 @@ public static class SshRunner
     private static AuthenticationMethod BuildAuthenticationMethod(HostConfig host, HostCredential credential) => host.AuthMethod switch
     {
         AuthMethodEnum.PrivateKey when string.IsNullOrEmpty(credential.PrivateKey) =>
-            throw new CliException(ExitCodes.Policy, $"clé privée absente pour {host.UserName}@{host.HostName} — re-déclarer l'hôte (`ssh-client host add --key`)."),
+            throw new CliException(ExitCodes.ConfigurationError, $"clé privée absente pour {host.UserName}@{host.HostName} — re-déclarer l'hôte (`ssh-client host add --key`)."),
         AuthMethodEnum.PrivateKey => new PrivateKeyAuthenticationMethod(host.UserName, LoadPrivateKey(credential)),
         AuthMethodEnum.Password when string.IsNullOrEmpty(credential.Password) =>
-            throw new CliException(ExitCodes.Policy, $"mot de passe absent pour {host.UserName}@{host.HostName} — re-déclarer l'hôte (`ssh-client host add --password-stdin`)."),
+            throw new CliException(ExitCodes.ConfigurationError, $"mot de passe absent pour {host.UserName}@{host.HostName} — re-déclarer l'hôte (`ssh-client host add --password-stdin`)."),
         AuthMethodEnum.Password => new PasswordAuthenticationMethod(host.UserName, credential.Password),
-        _ => throw new CliException(ExitCodes.Policy, $"méthode d'authentification inconnue : {host.AuthMethod}")
+        _ => throw new CliException(ExitCodes.ConfigurationError, $"méthode d'authentification inconnue : {host.AuthMethod}")
     };
 
     /// <summary>Construit la clé privée SSH depuis les octets du credential, avec passphrase optionnelle.</summary>
@@ -440,11 +440,11 @@ public static class SshRunner
         }
         catch (Renci.SshNet.Common.SshPassPhraseNullOrEmptyException)
         {
-            throw new CliException(ExitCodes.SshTransport, "la clé privée est protégée par une passphrase — fournir `--passphrase-stdin` lors du `host add`.");
+            throw new CliException(ExitCodes.SshError, "la clé privée est protégée par une passphrase — fournir `--passphrase-stdin` lors du `host add`.");
         }
         catch (Exception ex)
         {
-            throw new CliException(ExitCodes.SshTransport, "clé privée illisible : " + ex.Message);
+            throw new CliException(ExitCodes.SshError, "clé privée illisible : " + ex.Message);
         }
     }
 
