@@ -38,6 +38,9 @@ public sealed class SshServer : IDisposable
 
     public string Password => _values["password"];
 
+    /// <summary>Instance que le stand-in <c>stubs/lxc</c> connaît dans les sessions de ce sshd.</summary>
+    public string Vm => _values["vm"];
+
     /// <summary>Déclare l'hôte <paramref name="alias"/> avec la clé sans passphrase.</summary>
     public CliRun AddHost(Cli cli, string alias = "web")
         => cli.Run("host", "add", alias, "--host", "127.0.0.1", "--port", Port, "--user", User, "--key", Key);

@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Aide des tests : un sshd OpenSSH privé sur 127.0.0.1 (connexion par clé, par clé à passphrase, par mot de
-# passe ; SFTP). Le PATH de ses sessions commence par stubs/ du projet.
+# passe ; SFTP). Le PATH de ses sessions commence par stubs/ du projet, où `lxc` connaît la vm imprimée.
 #   bash tests/sshd-helper.sh start <dossier>   génère clés et configuration dans <dossier>, lance sshd,
 #                                               imprime port, utilisateurs, clés et secrets (clé=valeur)
 #   bash tests/sshd-helper.sh stop <dossier>    arrête le sshd de ce dossier (fichier pid)
@@ -31,6 +31,7 @@ chmod 644 "$dir/authorized_keys"
 
 # Compte local à mot de passe (créé s'il manque, mot de passe renouvelé à chaque lancement).
 password_user=sshclient-pw
+vm=ssh-client-vm
 id "$password_user" >/dev/null 2>&1 || useradd -m -s /bin/sh "$password_user"
 password=$(secret)
 echo "$password_user:$password" | chpasswd
@@ -52,7 +53,7 @@ UsePAM no
 PasswordAuthentication yes
 PermitRootLogin yes
 Subsystem sftp internal-sftp
-SetEnv PATH=$stubs:/usr/local/bin:/usr/bin:/bin
+SetEnv PATH=$stubs:/usr/local/bin:/usr/bin:/bin LXC_STUB_INSTANCES=$vm
 CONFIG
 
 mkdir -p /run/sshd
@@ -70,4 +71,5 @@ passphrase_key=$dir/id_passphrase
 passphrase=$passphrase
 password_user=$password_user
 password=$password
+vm=$vm
 INFO
