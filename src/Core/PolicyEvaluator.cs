@@ -28,9 +28,10 @@ public static class PolicyEvaluator
             string? deny = FirstMatch(policy.Deny, segment.Text);
             // Une substitution exécute une commande que la politique n'a pas vue : jamais autorisée d'office.
             string? allow = deny is null && !segment.HasSubstitution ? FirstMatch(policy.Allow, segment.Text) : null;
-            segments.Add(deny is not null ? new SegmentEvaluation(segment.Text, PolicyDecisionEnum.Deny, deny)
-                : allow is not null ? new SegmentEvaluation(segment.Text, PolicyDecisionEnum.Allow, allow)
-                : new SegmentEvaluation(segment.Text, PolicyDecisionEnum.Unknown, null));
+            PolicyDecisionEnum decision = deny is not null ? PolicyDecisionEnum.Deny
+                : allow is not null ? PolicyDecisionEnum.Allow
+                : PolicyDecisionEnum.Unknown;
+            segments.Add(new SegmentEvaluation(segment.Text, decision, deny ?? allow));
         }
 
         SegmentEvaluation? denied = segments.FirstOrDefault(s => s.Decision == PolicyDecisionEnum.Deny);
