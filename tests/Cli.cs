@@ -26,6 +26,12 @@ public sealed class Cli : IDisposable
     /// <summary>Racine des journaux : <c>.log/ssh-client/</c> du répertoire de travail.</summary>
     public string LogDir => Path.Combine(WorkDir, ".log", "ssh-client");
 
+    /// <summary>Contenu du journal de debug SSH du jour.</summary>
+    public string DebugLog() => File.ReadAllText(Path.Combine(LogDir, $"ssh-debug-{DateTime.Now:yyyy-MM-dd}.log"));
+
+    /// <summary>Contenu d'un fichier de l'espace <paramref name="ns"/> (<c>config.json</c>, <c>credentials.json</c>, <c>policies.json</c>).</summary>
+    public string ReadConf(string ns, string file) => File.ReadAllText(Path.Combine(ConfigDir, ns, file));
+
     /// <summary>Lance <c>ssh-client --config-dir conf/ args…</c>.</summary>
     public CliRun Run(params string[] args) => Raw(null, null, ["--config-dir", ConfigDir, .. args]);
 

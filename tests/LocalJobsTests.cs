@@ -177,7 +177,7 @@ public sealed class LocalJobsTests : IDisposable
         CliRun removed = _cli.Run("host", "remove", "dev/web");
         Assert.Equal(0, removed.Code);
         Assert.Contains("orphelin(s) — dev/box", removed.Err);
-        Assert.DoesNotContain("\"web\"", File.ReadAllText(Path.Combine(_cli.ConfigDir, "dev", "credentials.json")));
+        Assert.DoesNotContain("\"web\"", _cli.ReadConf("dev", "credentials.json"));
         Assert.Equal(["dev/box", "prod/web"], _cli.Run("host", "list").Out.TrimEnd().Split('\n').Select(l => l.Split("  ")[0]));
 
         // La vm orpheline n'a plus d'hôte parent.

@@ -28,11 +28,11 @@ public sealed class LxdJobsTests : IDisposable
         CliRun add = AddVm();
         Assert.Equal(0, add.Code);
         Assert.Contains($"vm accessible : `true` exécuté dans {_server.Vm} via web", add.Err);
-        JsonElement box = JsonDocument.Parse(File.ReadAllText(Path.Combine(_cli.ConfigDir, "prod", "config.json")))
+        JsonElement box = JsonDocument.Parse(_cli.ReadConf("prod", "config.json"))
             .RootElement.GetProperty("hosts").GetProperty("box");
         Assert.Equal("lxd", box.GetProperty("type").GetString());
         Assert.Equal("web", box.GetProperty("lxd_host").GetString());
-        Assert.DoesNotContain("\"box\"", File.ReadAllText(Path.Combine(_cli.ConfigDir, "prod", "credentials.json")));
+        Assert.DoesNotContain("\"box\"", _cli.ReadConf("prod", "credentials.json"));
         Assert.Contains($"prod/box  vm {_server.Vm} via web  [type : lxd]", _cli.Run("host", "list").Out);
     }
 
@@ -72,7 +72,7 @@ public sealed class LxdJobsTests : IDisposable
         CliRun run = _cli.Run("exec", "--host", "box", "--", "echo 'in vm'; exit 4");
         Assert.Equal(4, run.Code);
         Assert.Equal("in vm\n", run.Out);
-        string debug = File.ReadAllText(Path.Combine(_cli.LogDir, $"ssh-debug-{DateTime.Now:yyyy-MM-dd}.log"));
+        string debug = _cli.DebugLog();
         Assert.Contains($"lxc exec '{_server.Vm}' -- sh -c 'echo '\\''in vm'\\''; exit 4'", debug);
     }
 
@@ -95,7 +95,7 @@ public sealed class LxdJobsTests : IDisposable
         Assert.Equal(Convert.ToHexStringLower(SHA256.HashData(bytes)),
             JsonDocument.Parse(download.Out).RootElement.GetProperty("file").GetProperty("sha256").GetString());
 
-        string debug = File.ReadAllText(Path.Combine(_cli.LogDir, $"ssh-debug-{DateTime.Now:yyyy-MM-dd}.log"));
+        string debug = _cli.DebugLog();
         string[] relays = Regex.Matches(debug, "/tmp/ssh-client-transfer-[0-9a-f]{32}").Select(m => m.Value).Distinct().ToArray();
         Assert.Equal(2, relays.Length);
         Assert.All(relays, relay => Assert.False(File.Exists(relay)));

@@ -16,16 +16,14 @@ public sealed class SshJobsTests : IDisposable
 
     public void Dispose() => _cli.Dispose();
 
-    private string Conf(string ns, string file) => File.ReadAllText(Path.Combine(_cli.ConfigDir, ns, file));
-
     [Fact]
     public void HostAddWithKeyCapturesFingerprintInItsNamespace()
     {
         CliRun add = _server.AddHost(_cli, "prod/web");
         Assert.Equal(0, add.Code);
         Assert.Matches("empreinte de clé d'hôte : SHA256:[A-Za-z0-9+/]{43} ", add.Err);
-        Assert.Contains("\"host_key_fingerprint\": \"SHA256:", Conf("prod", "config.json"));
-        Assert.Contains("\"private_key\": \"-----BEGIN OPENSSH PRIVATE KEY-----", Conf("prod", "credentials.json"));
+        Assert.Contains("\"host_key_fingerprint\": \"SHA256:", _cli.ReadConf("prod", "config.json"));
+        Assert.Contains("\"private_key\": \"-----BEGIN OPENSSH PRIVATE KEY-----", _cli.ReadConf("prod", "credentials.json"));
         Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite,
             File.GetUnixFileMode(Path.Combine(_cli.ConfigDir, "prod", "credentials.json")));
     }
@@ -111,7 +109,7 @@ public sealed class SshJobsTests : IDisposable
         Assert.Equal("exec", exec.GetProperty("type").GetString());
         Assert.Equal(3, exec.GetProperty("remoteExitCode").GetInt32());
         Assert.Equal("out\n", exec.GetProperty("stdout").GetString());
-        string debug = File.ReadAllText(Path.Combine(_cli.LogDir, $"ssh-debug-{DateTime.Now:yyyy-MM-dd}.log"));
+        string debug = _cli.DebugLog();
         Assert.Contains(">>> INPUT:\necho out; ls /nonexistent; exit 3\n", debug);
         Assert.Contains("<<< EXIT: 3", debug);
     }
@@ -148,7 +146,7 @@ public sealed class SshJobsTests : IDisposable
 
         Assert.Equal(0, _cli.Run("exec", "--host", "web", "--once", "--", "mkdir", marker).Code);
         Assert.True(Directory.Exists(marker));
-        Assert.DoesNotContain("mkdir", Conf("default", "policies.json"));
+        Assert.DoesNotContain("mkdir", _cli.ReadConf("default", "policies.json"));
     }
 
     [Fact]
