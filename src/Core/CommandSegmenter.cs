@@ -101,6 +101,13 @@ public static class CommandSegmenter
                 pendingSpace = false;
             }
 
+            // Échappement, comme dans Split : le caractère suivant reste littéral et n'ouvre ni ne ferme de chaîne.
+            if (ch == '\\' && !inSingle && i + 1 < trimmed.Length)
+            {
+                result.Append(ch).Append(trimmed[++i]);
+                continue;
+            }
+
             if (ch == '\'' && !inDouble)
             {
                 inSingle = !inSingle;
