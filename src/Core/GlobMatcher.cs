@@ -37,4 +37,8 @@ public static class GlobMatcher
 
         return p == pattern.Length;
     }
+
+    /// <summary>Premier motif de la liste, dans son ordre, qui correspond au texte ; <c>null</c> si aucun.</summary>
+    public static string? FirstMatch(IEnumerable<string> patterns, string text)
+        => patterns.FirstOrDefault(pattern => IsMatch(pattern, text));
 }

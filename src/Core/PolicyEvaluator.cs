@@ -16,7 +16,7 @@ public static class PolicyEvaluator
     {
         // La commande entière d'abord : un motif comme `:(){ :|:& };:*` serait coupé par le découpage.
         string whole = CommandSegmenter.Normalize(command);
-        string? wholeDeny = FirstMatch(policy.Deny, whole);
+        string? wholeDeny = GlobMatcher.FirstMatch(policy.Deny, whole);
         if (wholeDeny is not null)
         {
             return new PolicyEvaluation(PolicyDecisionEnum.Deny, wholeDeny, [new SegmentEvaluation(whole, PolicyDecisionEnum.Deny, wholeDeny)]);
@@ -25,9 +25,9 @@ public static class PolicyEvaluator
         var segments = new List<SegmentEvaluation>();
         foreach (CommandSegment segment in CommandSegmenter.Split(command))
         {
-            string? deny = FirstMatch(policy.Deny, segment.Text);
+            string? deny = GlobMatcher.FirstMatch(policy.Deny, segment.Text);
             // Une substitution exécute une commande que la politique n'a pas vue : jamais autorisée d'office.
-            string? allow = deny is null && !segment.HasSubstitution ? FirstMatch(policy.Allow, segment.Text) : null;
+            string? allow = deny is null && !segment.HasSubstitution ? GlobMatcher.FirstMatch(policy.Allow, segment.Text) : null;
             PolicyDecisionEnum decision = deny is not null ? PolicyDecisionEnum.Deny
                 : allow is not null ? PolicyDecisionEnum.Allow
                 : PolicyDecisionEnum.Unknown;
@@ -47,7 +47,4 @@ public static class PolicyEvaluator
 
         return new PolicyEvaluation(PolicyDecisionEnum.Allow, string.Join(", ", segments.Select(s => s.MatchedRule).Distinct()), segments);
     }
-
-    private static string? FirstMatch(IEnumerable<string> patterns, string text)
-        => patterns.FirstOrDefault(pattern => GlobMatcher.IsMatch(pattern, text));
 }

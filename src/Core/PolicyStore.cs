@@ -193,7 +193,7 @@ public sealed class PolicyStore
         // Transfer lists only grant: there is no deny side, so the result is either Allow with the
         // first matching pattern in list order, or Unknown.
         var patterns = direction == TransferDirectionEnum.Upload ? Upload : Download;
-        string? match = patterns.FirstOrDefault(pattern => GlobMatcher.IsMatch(pattern, remotePath));
+        string? match = GlobMatcher.FirstMatch(patterns, remotePath);
         return match is null ? (PolicyDecisionEnum.Unknown, null) : (PolicyDecisionEnum.Allow, match);
     }
 
