@@ -57,7 +57,7 @@ public static class Program
             {
                 if (i + 1 >= args.Length)
                 {
-                    throw new CliException(252, "valeur manquante pour --config-dir.");
+                    throw new CliException(ExitCodes.UsageError, "valeur manquante pour --config-dir.");
                 }
 
                 configDir = args[++i];
@@ -68,7 +68,7 @@ public static class Program
             {
                 if (i + 1 >= args.Length)
                 {
-                    throw new CliException(252, "valeur manquante pour --session.");
+                    throw new CliException(ExitCodes.UsageError, "valeur manquante pour --session.");
                 }
 
                 session = args[++i];
@@ -131,7 +131,7 @@ public static class Program
             // `host` résout ses cibles par espace (<espace>/<alias>, <alias> seul, add <alias> --namespace <espace>).
             "host" => HostCommand.Run(commandArgs, config),
             "session" => SessionCommand.Run(commandArgs, config),
-            _ => throw new CliException(252, $"commande inconnue : {command} (voir `ssh-client --help`)"),
+            _ => throw new CliException(ExitCodes.UsageError, $"commande inconnue : {command} (voir `ssh-client --help`)"),
         };
     }
 

@@ -33,7 +33,7 @@ public static class ExecCommand
                     // Negative and non-numeric values are rejected; 0 means no idle limit.
                     if (!int.TryParse(timeoutText, out int timeoutValue) || timeoutValue < 0)
                     {
-                        throw new CliException(252, $"valeur de --timeout invalide : {timeoutText} (secondes ≥ 0 ; 0 = illimité).");
+                        throw new CliException(ExitCodes.UsageError, $"valeur de --timeout invalide : {timeoutText} (secondes ≥ 0 ; 0 = illimité).");
                     }
 
                     timeout = timeoutValue;
@@ -51,18 +51,18 @@ public static class ExecCommand
                     i = args.Count;
                     break;
                 default:
-                    throw new CliException(252, $"option inconnue pour exec : {args[i]}");
+                    throw new CliException(ExitCodes.UsageError, $"option inconnue pour exec : {args[i]}");
             }
         }
 
         if (host is null)
         {
-            throw new CliException(252, "option --host requise.");
+            throw new CliException(ExitCodes.UsageError, "option --host requise.");
         }
 
         if (remainder is null || remainder.Count == 0)
         {
-            throw new CliException(252, "commande manquante — la commande distante suit `--`.");
+            throw new CliException(ExitCodes.UsageError, "commande manquante — la commande distante suit `--`.");
         }
 
         // Arguments are joined with single spaces and not re-quoted, so the policy sees the same
@@ -85,7 +85,7 @@ public static class ExecCommand
             Terminal.Diagnostic($"commande refusée par la politique (deny : {evaluation.MatchedRule}, espace {ns.Name}).");
             EmitResultJson(json, qualified, command, evaluation, null, "", "", false, 0, false);
             SessionLogger.LogExec(session, qualified, command, PolicyDecisionEnum.Deny, once, null, 0, false, "", "", false);
-            return 254;
+            return ExitCodes.Denied;
         }
 
         // Without --once, an unknown verdict stops here with 253 so the user can decide; with
@@ -100,7 +100,7 @@ public static class ExecCommand
             Terminal.Diagnostic($"  ssh-client exec --once …            # autoriser une seule fois");
             EmitResultJson(json, qualified, command, evaluation, null, "", "", false, 0, false);
             SessionLogger.LogExec(session, qualified, command, PolicyDecisionEnum.Unknown, once, null, 0, false, "", "", false);
-            return 253;
+            return ExitCodes.ApprovalRequired;
         }
 
         if (evaluation.Decision == PolicyDecisionEnum.Unknown)
@@ -112,10 +112,10 @@ public static class ExecCommand
         TimeSpan effectiveTimeout = TimeSpan.FromSeconds(timeout ?? ns.Defaults.TimeoutSeconds);
 
         // Capture bornée pour le journal ; capture complète pour la sortie JSON (bornée plus haut).
-        CappedBuffer logStdout = new(65536);
-        CappedBuffer logStderr = new(65536);
-        CappedBuffer? resultStdout = json ? new CappedBuffer(1048576) : null;
-        CappedBuffer? resultStderr = json ? new CappedBuffer(1048576) : null;
+        CappedBuffer logStdout = new(CappedBuffer.SessionLogMaxBytes);
+        CappedBuffer logStderr = new(CappedBuffer.SessionLogMaxBytes);
+        CappedBuffer? resultStdout = json ? new CappedBuffer(CappedBuffer.JsonOutputMaxBytes) : null;
+        CappedBuffer? resultStderr = json ? new CappedBuffer(CappedBuffer.JsonOutputMaxBytes) : null;
         // In JSON mode nothing is streamed to the terminal, so stdout holds only the single JSON
         // document.
         Stream? standardOutput = json ? null : Terminal.StandardOutput();
@@ -172,7 +172,7 @@ public static class ExecCommand
             {
                 Terminal.Diagnostic($"aucune sortie du serveur depuis {effectiveTimeout.TotalSeconds:0} s — délai d'inactivité dépassé, canal fermé. Augmentez --timeout (0 = illimité) pour un script plus long.");
                 EmitResultJson(json, qualified, command, evaluation, null, resultStdout?.Text() ?? "", resultStderr?.Text() ?? "", resultStdout?.Truncated == true || resultStderr?.Truncated == true, execution.DurationMs, true);
-                return 251;
+                return ExitCodes.Timeout;
             }
 
             // A missing remote exit status is reported as 1 so the caller never sees success for
@@ -234,7 +234,7 @@ public static class ExecCommand
         // An option given last with no value fails with 252 instead of reading past the end.
         if (index + 1 >= args.Count)
         {
-            throw new CliException(252, $"valeur manquante pour {option}.");
+            throw new CliException(ExitCodes.UsageError, $"valeur manquante pour {option}.");
         }
 
         // Advances the caller's index past the consumed value so the loop does not parse it as an

@@ -10,9 +10,7 @@ public static class HostCommand
     /// <summary>Exécute la sous-commande `host <add|remove|list|test>` ; renvoie le code de sortie du CLI.</summary>
     public static int Run(IReadOnlyList<string> args, ConfigCatalog catalog)
     {
-        // Exit code 252 marks a usage error throughout this file; 250 marks an unknown or invalid
-        // referenced resource, and 255 a transport test whose remote command failed.
-        if (args.Count == 0) throw new CliException(252, "sous-commande host manquante (add, remove, list, test).");
+        if (args.Count == 0) throw new CliException(ExitCodes.UsageError, "sous-commande host manquante (add, remove, list, test).");
         var verb = args[0];
         var rest = args.Skip(1).ToList();
         return verb switch
@@ -21,7 +19,7 @@ public static class HostCommand
             "remove" => Remove(catalog, rest),
             "list" => List(catalog, rest.Contains("--json")),
             "test" => Test(catalog, rest),
-            _ => throw new CliException(252, $"sous-commande host inconnue : {verb}")
+            _ => throw new CliException(ExitCodes.UsageError, $"sous-commande host inconnue : {verb}")
         };
     }
 
@@ -51,11 +49,11 @@ public static class HostCommand
                     // Ports outside 1..65535 are refused here so an invalid port is never saved to
                     // the config file.
                     if (!int.TryParse(raw, out var parsed) || parsed <= 0 || parsed > 65535)
-                        throw new CliException(252, $"valeur de --port invalide : {raw}");
+                        throw new CliException(ExitCodes.UsageError, $"valeur de --port invalide : {raw}");
                     port = parsed; portGiven = true; break;
                 default:
                     if (alias == null && !args[i].StartsWith('-')) { alias = args[i]; break; }
-                    throw new CliException(252, $"argument inconnu pour host add : {args[i]}");
+                    throw new CliException(ExitCodes.UsageError, $"argument inconnu pour host add : {args[i]}");
             }
         }
         // Either lxd option switches to the lxd path, and the flag passed along lets AddLxd reject
@@ -64,13 +62,13 @@ public static class HostCommand
             return AddLxd(catalog, alias, lxdHost, vmName,
                 sshOptionUsed: hostName != null || user != null || keyPath != null || passwordFromStdin || passphraseFromStdin || portGiven);
         if (alias == null || hostName == null || user == null)
-            throw new CliException(252, "usage : host add <alias>|<espace>/<alias> --host <fqdn|ip> --user <utilisateur> (--key <chemin> [--passphrase-stdin] | --password-stdin) [--port <n>]\n" +
+            throw new CliException(ExitCodes.UsageError, "usage : host add <alias>|<espace>/<alias> --host <fqdn|ip> --user <utilisateur> (--key <chemin> [--passphrase-stdin] | --password-stdin) [--port <n>]\n" +
                                         "        host add <alias>|<espace>/<alias> --lxd-host <alias-hôte> --vm <nom-vm>");
         var useKey = keyPath != null;
         // True when both or neither of --key and --password-stdin were given, since exactly one
         // auth method is required.
-        if (useKey == passwordFromStdin) throw new CliException(252, "choisir exactement une méthode d'authentification : --key <chemin> ou --password-stdin.");
-        if (passphraseFromStdin && !useKey) throw new CliException(252, "--passphrase-stdin n'a de sens qu'avec --key.");
+        if (useKey == passwordFromStdin) throw new CliException(ExitCodes.UsageError, "choisir exactement une méthode d'authentification : --key <chemin> ou --password-stdin.");
+        if (passphraseFromStdin && !useKey) throw new CliException(ExitCodes.UsageError, "--passphrase-stdin n'a de sens qu'avec --key.");
         // Credentials are read and checked before anything is written, so a bad key or empty
         // secret leaves the catalog untouched.
         var (method, credential) = useKey ? BuildKeyCredential(keyPath!, passphraseFromStdin) : BuildPasswordCredential();
@@ -109,26 +107,26 @@ public static class HostCommand
     {
         // Hôte ssh + nom de vm, sans identifiants ssh propres.
         if (sshOptionUsed)
-            throw new CliException(252, "--lxd-host/--vm sont exclusifs des options ssh (--host, --user, --key, --password-stdin, --passphrase-stdin, --port).");
+            throw new CliException(ExitCodes.UsageError, "--lxd-host/--vm sont exclusifs des options ssh (--host, --user, --key, --password-stdin, --passphrase-stdin, --port).");
         if (reference == null || lxdHost == null || vmName == null)
-            throw new CliException(252, "usage : host add <alias>|<espace>/<alias> --lxd-host <alias-hôte> --vm <nom-vm>");
+            throw new CliException(ExitCodes.UsageError, "usage : host add <alias>|<espace>/<alias> --lxd-host <alias-hôte> --vm <nom-vm>");
         if (!HostConnection.IsValidVmName(vmName))
-            throw new CliException(252, $"nom de vm invalide : {vmName} (lettres, chiffres et tirets ; commence par un alphanumérique).");
+            throw new CliException(ExitCodes.UsageError, $"nom de vm invalide : {vmName} (lettres, chiffres et tirets ; commence par un alphanumérique).");
         // L'hôte parent doit exister (alias simple = espace local, ou <espace>/<alias> résolu) et être un hôte ssh.
-        var (ns, parentAlias) = catalog.TryResolveHost(lxdHost) ?? throw new CliException(250, $"hôte parent inconnu : {lxdHost} (voir `ssh-client host list`)");
+        var (ns, parentAlias) = catalog.TryResolveHost(lxdHost) ?? throw new CliException(ExitCodes.ConfigurationError, $"hôte parent inconnu : {lxdHost} (voir `ssh-client host list`)");
         // Only ssh parents are accepted, so resolving an lxd host never needs more than one hop.
         if (ns.Hosts[parentAlias].Type != HostTypeEnum.Ssh)
-            throw new CliException(250, $"l'hôte parent {ns.Qualify(parentAlias)} doit être un hôte ssh (le chaînage d'hôtes lxd n'est pas supporté).");
+            throw new CliException(ExitCodes.ConfigurationError, $"l'hôte parent {ns.Qualify(parentAlias)} doit être un hôte ssh (le chaînage d'hôtes lxd n'est pas supporté).");
         var name = QualifiedName.Parse(reference, "alias d'hôte");
         // A space prefix, if given, must match the parent's space; otherwise the host would be
         // written where its parent alias cannot be resolved.
         if (name.IsQualified && name.Namespace != ns.Name)
-            throw new CliException(252, $"un hôte lxd est déclaré dans l'espace de son hôte parent ({ns.Name}) — écrire `{ns.Qualify(name.Name)}` ou omettre l'espace.");
+            throw new CliException(ExitCodes.UsageError, $"un hôte lxd est déclaré dans l'espace de son hôte parent ({ns.Name}) — écrire `{ns.Qualify(name.Name)}` ou omettre l'espace.");
         var hostAlias = name.Name;
         // Without this check the new lxd entry would overwrite its own parent in the same Hosts
         // dictionary.
         if (hostAlias == parentAlias)
-            throw new CliException(252, "l'alias de l'hôte lxd ne peut pas être son propre hôte parent.");
+            throw new CliException(ExitCodes.UsageError, "l'alias de l'hôte lxd ne peut pas être son propre hôte parent.");
         var qualified = ns.Qualify(hostAlias);
         if (ns.Hosts.ContainsKey(hostAlias))
             Terminal.Diagnostic($"l'hôte {qualified} existe déjà — déclaration remplacée.");
@@ -160,7 +158,7 @@ public static class HostCommand
     {
         // The home prefix is expanded before the existence check, so a path like ~/.ssh/id works.
         var expanded = ConfigDirectory.ExpandHome(keyPath);
-        if (!File.Exists(expanded)) throw new CliException(250, $"fichier de clé introuvable : {expanded}");
+        if (!File.Exists(expanded)) throw new CliException(ExitCodes.ConfigurationError, $"fichier de clé introuvable : {expanded}");
         var credential = new HostCredential
         {
             PrivateKey = File.ReadAllText(expanded),
@@ -181,7 +179,7 @@ public static class HostCommand
     /// </summary>
     private static int Remove(ConfigCatalog catalog, IReadOnlyList<string> args)
     {
-        if (args.Count != 1) throw new CliException(252, "usage : host remove <alias>|<espace>/<alias>");
+        if (args.Count != 1) throw new CliException(ExitCodes.UsageError, "usage : host remove <alias>|<espace>/<alias>");
         var resolved = catalog.TryResolveHost(args[0]);
         if (resolved is null)
         {
@@ -233,7 +231,7 @@ public static class HostCommand
     /// <summary>Vérifie uniquement le transport : connexion SSH + exécution d'une commande neutre (`true`).</summary>
     private static int Test(ConfigCatalog catalog, IReadOnlyList<string> args)
     {
-        if (args.Count != 1) throw new CliException(252, "usage : host test <alias>|<espace>/<alias>");
+        if (args.Count != 1) throw new CliException(ExitCodes.UsageError, "usage : host test <alias>|<espace>/<alias>");
         var (ns, alias) = catalog.ResolveHost(args[0]);
         var qualified = ns.Qualify(alias);
         // For an lxd host the connection resolves to the parent ssh host, while remoteCommand runs
@@ -261,7 +259,7 @@ public static class HostCommand
         Terminal.Out($"exécution   : `{remoteCommand}` → code {result.RemoteExitCode} ({result.DurationMs} ms)");
         // Any non-zero remote exit is collapsed into 255; the real code appears only in the
         // printed line.
-        return result.RemoteExitCode == 0 ? 0 : 255;
+        return result.RemoteExitCode == 0 ? 0 : ExitCodes.SshError;
     }
 
     /// <summary>Lit le secret (passphrase ou mot de passe) sur stdin — jamais en argument de processus.</summary>
@@ -270,11 +268,11 @@ public static class HostCommand
         // On an interactive terminal ReadToEnd would block until end of input, so redirected stdin
         // is required.
         if (!System.Console.IsInputRedirected)
-            throw new CliException(252, $"{label} attendue sur l'entrée standard (ex. `echo … | ssh-client host add …`).");
+            throw new CliException(ExitCodes.UsageError, $"{label} attendue sur l'entrée standard (ex. `echo … | ssh-client host add …`).");
         // Only trailing line breaks are trimmed, so `echo` output works while inner or leading
         // spaces stay in the secret.
         var secret = System.Console.In.ReadToEnd().TrimEnd('\r', '\n');
-        if (secret.Length == 0) throw new CliException(252, $"{label} vide reçue sur stdin.");
+        if (secret.Length == 0) throw new CliException(ExitCodes.UsageError, $"{label} vide reçue sur stdin.");
         return secret;
     }
 
@@ -284,7 +282,7 @@ public static class HostCommand
     /// </summary>
     private static string NextValue(IReadOnlyList<string> args, ref int index, string option)
     {
-        if (index + 1 >= args.Count) throw new CliException(252, $"valeur manquante pour {option}.");
+        if (index + 1 >= args.Count) throw new CliException(ExitCodes.UsageError, $"valeur manquante pour {option}.");
         return args[++index];
     }
 }

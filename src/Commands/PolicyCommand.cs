@@ -13,14 +13,14 @@ public static class PolicyCommand
     public static int Run(IReadOnlyList<string> args, ConfigCatalog catalog)
     {
         if (args.Count == 0)
-            throw new CliException(252, "sous-commande policy manquante (check, allow, deny, allow-upload, allow-download, remove, list).");
+            throw new CliException(ExitCodes.UsageError, "sous-commande policy manquante (check, allow, deny, allow-upload, allow-download, remove, list).");
         var verb = args[0];
         // --namespace may appear anywhere after the verb; it is taken out before the verb-specific
         // arguments are read.
         var (namespaceOption, rest) = ExtractNamespace(args.Skip(1).ToList());
         if (verb == "list")
         {
-            if (namespaceOption != null) throw new CliException(252, "policy list affiche tous les espaces de configuration — --namespace n'y est pas accepté.");
+            if (namespaceOption != null) throw new CliException(ExitCodes.UsageError, "policy list affiche tous les espaces de configuration — --namespace n'y est pas accepté.");
             return List(catalog, rest.Contains("--json"));
         }
         // Resolved before the switch, so an unknown verb with a bad --namespace fails on the
@@ -46,7 +46,7 @@ public static class PolicyCommand
                 store.Remove(RequireSingleArgument(rest, "policy remove [--namespace <espace>] <motif>"));
                 return 0;
             default:
-                throw new CliException(252, $"sous-commande policy inconnue : {verb}");
+                throw new CliException(ExitCodes.UsageError, $"sous-commande policy inconnue : {verb}");
         }
     }
 
@@ -58,7 +58,7 @@ public static class PolicyCommand
         {
             if (args[i] == "--namespace")
             {
-                if (i + 1 >= args.Count) throw new CliException(252, "valeur manquante pour --namespace.");
+                if (i + 1 >= args.Count) throw new CliException(ExitCodes.UsageError, "valeur manquante pour --namespace.");
                 // A repeated --namespace keeps the last value.
                 ns = args[++i];
             }
@@ -69,7 +69,7 @@ public static class PolicyCommand
 
     private static int Check(PolicyStore policy, IReadOnlyList<string> args)
     {
-        if (args.Count == 0) throw new CliException(252, "usage : policy check [--namespace <espace>] <commande>");
+        if (args.Count == 0) throw new CliException(ExitCodes.UsageError, "usage : policy check [--namespace <espace>] <commande>");
         // The separate arguments are joined with single spaces, so the original quoting and
         // spacing of the command is lost before evaluation.
         var command = string.Join(' ', args);
@@ -85,8 +85,8 @@ public static class PolicyCommand
         return evaluation.Decision switch
         {
             PolicyDecisionEnum.Allow => 0,
-            PolicyDecisionEnum.Deny => 254,
-            _ => 253
+            PolicyDecisionEnum.Deny => ExitCodes.Denied,
+            _ => ExitCodes.ApprovalRequired
         };
     }
 
@@ -129,7 +129,7 @@ public static class PolicyCommand
 
     private static string RequireSingleArgument(IReadOnlyList<string> args, string usage)
     {
-        if (args.Count == 0) throw new CliException(252, $"usage : {usage}");
+        if (args.Count == 0) throw new CliException(ExitCodes.UsageError, $"usage : {usage}");
         // A pattern given unquoted as several words is joined back into one pattern with single
         // spaces.
         return string.Join(' ', args);

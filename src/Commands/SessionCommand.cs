@@ -20,7 +20,7 @@ public static class SessionCommand
     {
         if (args.Count == 0)
         {
-            throw new CliException(252, "sous-commande session manquante (start, end, current, list).");
+            throw new CliException(ExitCodes.UsageError, "sous-commande session manquante (start, end, current, list).");
         }
 
         // Disabled storage only adds a warning; the subcommand still runs on whatever the store
@@ -41,7 +41,7 @@ public static class SessionCommand
             "end" => End(store, rest, inactivityMinutes),
             "current" => Current(store, rest.Contains("--json"), inactivityMinutes),
             "list" => List(store, rest.Contains("--json"), inactivityMinutes),
-            _ => throw new CliException(252, $"sous-commande session inconnue : {sub}"),
+            _ => throw new CliException(ExitCodes.UsageError, $"sous-commande session inconnue : {sub}"),
         };
     }
 
@@ -49,7 +49,7 @@ public static class SessionCommand
     {
         if (args.Count > 1)
         {
-            throw new CliException(252, "usage : session start [<id>]");
+            throw new CliException(ExitCodes.UsageError, "usage : session start [<id>]");
         }
 
         // A single argument becomes the requested id; with none, the store picks one. The id alone
@@ -64,7 +64,7 @@ public static class SessionCommand
     {
         if (args.Count > 1)
         {
-            throw new CliException(252, "usage : session end [<id>]");
+            throw new CliException(ExitCodes.UsageError, "usage : session end [<id>]");
         }
 
         SessionInfo? session;

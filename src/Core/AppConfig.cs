@@ -87,7 +87,7 @@ public sealed class AppConfigStore
         }
         catch (JsonException ex)
         {
-            throw new CliException(250, $"fichier de configuration invalide ({path}) : {ex.Message}");
+            throw new CliException(ExitCodes.ConfigurationError, $"fichier de configuration invalide ({path}) : {ex.Message}");
         }
     }
 
@@ -96,7 +96,7 @@ public sealed class AppConfigStore
     {
         if (!Config.Hosts.TryGetValue(alias, out var host))
         {
-            throw new CliException(250, $"hôte inconnu : {alias} (voir `ssh-client host list`)");
+            throw new CliException(ExitCodes.ConfigurationError, $"hôte inconnu : {alias} (voir `ssh-client host list`)");
         }
 
         return host;

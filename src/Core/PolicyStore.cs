@@ -93,7 +93,7 @@ public sealed class PolicyStore
         {
             // Only JsonException is mapped to code 250; read errors such as a locked or unreadable
             // file pass through unchanged.
-            throw new CliException(250, $"fichier de politique invalide ({path}) : {ex.Message}");
+            throw new CliException(ExitCodes.ConfigurationError, $"fichier de politique invalide ({path}) : {ex.Message}");
         }
     }
 
@@ -112,7 +112,7 @@ public sealed class PolicyStore
         if (pattern.Length == 0 || pattern == "*")
         {
             throw new CliException(
-                252,
+                ExitCodes.UsageError,
                 "motif refusé : un motif vide ou réduit à `*` viderait la politique de son sens.");
         }
 
@@ -124,7 +124,7 @@ public sealed class PolicyStore
         if (other.Contains(pattern))
         {
             throw new CliException(
-                252,
+                ExitCodes.UsageError,
                 $"le motif figure déjà dans la liste {(toAllowList ? "deny" : "allow")} de l'espace {Namespace} — "
                     + $"retirer d'abord avec `ssh-client policy remove {NamespaceOption} \"{pattern}\"`.");
         }
@@ -157,7 +157,7 @@ public sealed class PolicyStore
         pattern = pattern.Trim();
         if (pattern.Length == 0)
         {
-            throw new CliException(252, "motif vide refusé.");
+            throw new CliException(ExitCodes.UsageError, "motif vide refusé.");
         }
 
         List<string> target; string listName;

@@ -24,7 +24,7 @@ public readonly record struct QualifiedName(string? Namespace, string Name)
 
         if (trimmed.Length == 0)
         {
-            throw new CliException(252, kind + " vide.");
+            throw new CliException(ExitCodes.UsageError, kind + " vide.");
         }
 
         // Only the first separator is located; the right part is then checked for a second one, so
@@ -42,7 +42,7 @@ public readonly record struct QualifiedName(string? Namespace, string Name)
         if (left.Length == 0 || right.Length == 0 || right.Contains(Separator))
         {
             // The message echoes the untrimmed reference as typed, not the trimmed value.
-            throw new CliException(252, kind + " invalide : " + reference + " (forme attendue : <nom> ou <espace>/<nom>, un seul `/`).");
+            throw new CliException(ExitCodes.UsageError, kind + " invalide : " + reference + " (forme attendue : <nom> ou <espace>/<nom>, un seul `/`).");
         }
 
         return new QualifiedName(left, right);
