@@ -451,8 +451,8 @@ public static class SshRunner
     /// <summary>Exécute une commande non interactive sur un client déjà connecté.</summary>
     public static RemoteExecution Execute(Renci.SshNet.SshClient client, string host, string command, TimeSpan timeout, Action<byte[], int> onStdout, Action<byte[], int> onStderr)
     {
-        // A timeout of zero or less turns off the idle limit, whatever the variable name suggests.
-        bool unlimited = timeout > TimeSpan.Zero;
+        // A timeout of zero or less turns off the idle limit.
+        bool idleLimited = timeout > TimeSpan.Zero;
         // ssh.log : capture in-memory du transport (écrite au résumé même sur échec SSH).
         string commandToRun = $"exec 0</dev/null\n{command}";
         using SshDebugTrace trace = SshDebugTrace.Begin(host, command);
@@ -497,7 +497,7 @@ public static class SshRunner
             }
             // The timeout measures inactivity, not total run time: any output restarts the idle
             // timer.
-            if (unlimited && idle.Elapsed > timeout)
+            if (idleLimited && idle.Elapsed > timeout)
             {
                 timedOut = true;
                 break;
