@@ -53,18 +53,14 @@ public static class ConfigDirectory
             Source = ConfigRootSourceEnum.Override;
             // The "~" is expanded before GetFullPath, which would otherwise resolve "~/x" against
             // the current directory.
-            string overridePath = Path.GetFullPath(ExpandHome(overrideDirectory));
-            Root = overridePath;
-            return overridePath;
+            return Root = Path.GetFullPath(ExpandHome(overrideDirectory));
         }
 
         string? environment = System.Environment.GetEnvironmentVariable(EnvironmentVariable);
         if (!string.IsNullOrWhiteSpace(environment))
         {
             Source = ConfigRootSourceEnum.Environment;
-            string environmentPath = Path.GetFullPath(ExpandHome(environment));
-            Root = environmentPath;
-            return environmentPath;
+            return Root = Path.GetFullPath(ExpandHome(environment));
         }
 
         // Répertoire local <.conf>/<ssh-client> s’il existe, sinon répertoire utilisateur <~/.conf>/<ssh-client> s’il existe,
@@ -72,16 +68,12 @@ public static class ConfigDirectory
         if (!Directory.Exists(LocalRoot) && Directory.Exists(HomeRoot))
         {
             Source = ConfigRootSourceEnum.Home;
-            string homePath = HomeRoot;
-            Root = homePath;
-            return homePath;
+            return Root = HomeRoot;
         }
         // Source and Root are static state shared by the whole process, so a later call to Resolve
         // replaces both.
         Source = ConfigRootSourceEnum.Local;
-        string localPath = LocalRoot;
-        Root = localPath;
-        return localPath;
+        return Root = LocalRoot;
     }
 
     /// <summary>
