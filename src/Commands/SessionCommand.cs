@@ -121,7 +121,7 @@ public static class SessionCommand
         }
 
         // Time left is measured from the last activity, not from the start; a negative span means
-        // the window has already passed, which line 120 clamps to 0.
+        // the window has already passed, which Math.Max below clamps to 0.
         var expiresIn = session.LastActivityAt.AddMinutes(inactivityMinutes) - DateTime.UtcNow;
         Terminal.Out($"session    : {session.Id}");
         Terminal.Out($"début      : {session.StartedAt:yyyy-MM-ddTHH:mm:ssZ}");

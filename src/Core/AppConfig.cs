@@ -30,13 +30,13 @@ public sealed class HostConfig
 {
     public HostTypeEnum Type { get; set; }
 
-    /// <summary>Nom d'hôte, requis pour <see cref="HostTypeEnum.Direct"/>.</summary>
+    /// <summary>Nom d'hôte, requis pour <see cref="HostTypeEnum.Ssh"/>.</summary>
     public string? HostName { get; set; }
 
     /// <summary>Port SSH (défaut : 22, cf. <see cref="EffectivePort"/>).</summary>
     public int? Port { get; set; }
 
-    /// <summary>Utilisateur, requis pour <see cref="HostTypeEnum.Direct"/>.</summary>
+    /// <summary>Utilisateur, requis pour <see cref="HostTypeEnum.Ssh"/>.</summary>
     public string? UserName { get; set; }
 
     public AuthMethodEnum? AuthMethod { get; set; }

@@ -4,7 +4,7 @@ using System.Text.RegularExpressions;
 namespace SshClient.Console.Core;
 
 /// <summary>
-/// Persistence et cycle de vie des sessions d'echange (VS-2). L'index des sessions vit dans le
+/// Persistence et cycle de vie des sessions d'echange. L'index des sessions vit dans le
 /// meme repertoire que les logs (<see cref="ConfigDirectory.LogRoot"/>), partage entre les
 /// processus lances par Claude Code. Les mutations synchronisent le disque immediatement : le
 /// process CLI est ephemere, aucun processus residant ne peut le faire a sa place.
@@ -27,7 +27,7 @@ public sealed partial class SessionStore
     private const string GeneratedIdAlphabet = "abcdefghijklmnopqrstuvwxyz0123456789";
 
     /// <summary>
-    /// Vrai quand <c>--no-session</c> est passe : identique au reglage d'environnement, mais
+    /// Vrai quand <c>--no-sessions</c> est passe : identique au reglage d'environnement, mais
     /// positionne globalement par la ligne de commande.
     /// </summary>
     public static bool Disabled { get; set; }
@@ -130,7 +130,7 @@ public sealed partial class SessionStore
     }
 
     /// <summary>
-    /// Semantique de --session-id (SPECS.md §3) : inconnu → cree ; termine → refuse ; expire →
+    /// Semantique de --session (SPECS.md §3) : inconnu → cree ; termine → refuse ; expire →
     /// repris et rafraichi.
     /// </summary>
     public SessionInfo ResolveExplicit(string id)
@@ -156,7 +156,7 @@ public sealed partial class SessionStore
     }
 
     /// <summary>
-    /// Cree une session. Avec identifiant explicite (--session-start) : erreur s'il existe deja.
+    /// Cree une session. Avec identifiant explicite (session start) : erreur s'il existe deja.
     /// Sans identifiant : identifiant horodate avec un suffixe aleatoire.
     /// </summary>
     public SessionInfo Create(string? id, bool explicitStart)
