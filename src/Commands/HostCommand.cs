@@ -220,9 +220,9 @@ public static class HostCommand
             }
             // A missing fingerprint means no connection has succeeded yet, so the key is still
             // unpinned.
-            var hasFingerprint = string.IsNullOrEmpty(cfg.HostKeyFingerprint) ? "non" : "oui";
+            var fingerprintLabel = string.IsNullOrEmpty(cfg.HostKeyFingerprint) ? "non" : "oui";
             var authLabel = cfg.AuthMethod?.ToString().ToLowerInvariant() ?? "?";
-            Terminal.Out($"{qualified}  {cfg.UserName}@{cfg.HostName}:{cfg.EffectivePort}  [auth : {authLabel}]  [empreinte : {hasFingerprint}]");
+            Terminal.Out($"{qualified}  {cfg.UserName}@{cfg.HostName}:{cfg.EffectivePort}  [auth : {authLabel}]  [empreinte : {fingerprintLabel}]");
         }
         if (!any) Terminal.Out("(aucun hôte déclaré)");
         return 0;
